@@ -94,6 +94,7 @@ namespace Sage.STO.RentaTia.Tests
             using (Process process = Process.Start(start))
             {
                 process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
             }
             return File.ReadAllLines(ProgressLog);
         }
