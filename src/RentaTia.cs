@@ -72,26 +72,28 @@ namespace Sage.STO.RentaTia
                             settings.ConformanceLevel = ConformanceLevel.Fragment;
                             settings.IgnoreWhitespace = true;
                             settings.IgnoreComments = true;
-                            XmlReader xmlFile = XmlReader.Create(path, settings);
-                            // The reader starts before the first node, so the first Read here
-                            // moves it onto content; the loop ends only when Read runs past the
-                            // last node, and any malformed XML throws XmlException, which the
-                            // SystemException handler catches.
-                            while (!xmlFile.EOF)
+                            using (XmlReader xmlFile = XmlReader.Create(path, settings))
                             {
-                                if (xmlFile.NodeType == XmlNodeType.Element && xmlFile.Name == "EventLogSource")
+                                // The reader starts before the first node, so the first Read here
+                                // moves it onto content; the loop ends only when Read runs past the
+                                // last node, and any malformed XML throws XmlException, which the
+                                // SystemException handler catches.
+                                while (!xmlFile.EOF)
                                 {
-                                    //Collect the name of the Log Source (1/log)...
-                                    sourceName = xmlFile.GetAttribute("Name");
-                                    // Sources already registered, including names repeated in the
-                                    // file, are skipped, since CreateEventSource throws when a
-                                    // source exists.
-                                    if (!EventLog.SourceExists(sourceName))
+                                    if (xmlFile.NodeType == XmlNodeType.Element && xmlFile.Name == "EventLogSource")
                                     {
-                                        CreateEventSource(sourceName, string.Format(Strings.CreatingSource, sourceName));
+                                        //Collect the name of the Log Source (1/log)...
+                                        sourceName = xmlFile.GetAttribute("Name");
+                                        // Sources already registered, including names repeated in the
+                                        // file, are skipped, since CreateEventSource throws when a
+                                        // source exists.
+                                        if (!EventLog.SourceExists(sourceName))
+                                        {
+                                            CreateEventSource(sourceName, string.Format(Strings.CreatingSource, sourceName));
+                                        }
                                     }
+                                    xmlFile.Read();
                                 }
-                                xmlFile.Read();
                             }
                         }
                     }
